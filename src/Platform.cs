@@ -1,0 +1,6 @@
+namespace DalriVex.Center.Client {
+	public enum Platform {
+		Android = 0,
+		iOs = 1
+	}
+}
