@@ -96,13 +96,15 @@ namespace OffersHub
             new XAttribute("status", 1),
             new XAttribute("message", "uuid and application are required"));
 
-      if (path == "/api/offer")
-        answered.Add(string.Format("{0}/{1}", uuid, (string) request.Element("campaign")));
-      if (path == "/api/payment")
-        Payments.Enqueue(request);
-      if (path == "/api/offer" || path == "/api/payment")
-        return new XElement("result", new XAttribute("status", 0));
-
+      switch (path)
+      {
+        case "/api/offer":
+          answered.Add(string.Format("{0}/{1}", uuid, (string) request.Element("campaign")));
+          return new XElement("result", new XAttribute("status", 0));
+        case "/api/payment":
+          Payments.Enqueue(request);
+          return new XElement("result", new XAttribute("status", 0));
+      }
       XElement result = new XElement(data);
       result.Descendants("offer")
           .Where(o => answered.Contains(string.Format("{0}/{1}", uuid, (string) o.Element("offer_id"))))
