@@ -56,6 +56,7 @@ namespace DalriVex.Center.Client
     {
       Test = test;
       offers = new List<Offer>();
+      rewards = new List<Reward>();
       CheckTimeout = 20000;
       lastCheck = DateTime.Now;
       this.appId = appId;

@@ -78,6 +78,7 @@ namespace Tests
     public void StartFillsLiveOffersRewardsAndMyReward()
     {
       Client client = new Client("demo-app", "start-user", Platform.Android, false);
+      Assert.Empty(client.Rewards);
 
       Assert.Equal(0, Call(client.Start).Item1);
       Assert.True(client.StartSent);
