@@ -25,6 +25,7 @@ namespace DalriVex.Center.Client
     private bool requestInProgress;
     private List<Offer> offers;
     private List<Reward> rewards;
+    private readonly object offersLock = new object();
 
     public int CheckTimeout { get; set; }
     public string MyRewardUrl { get; private set; }
@@ -179,7 +180,8 @@ namespace DalriVex.Center.Client
           payload,
           (backPayload) =>
           {
-            offers.RemoveAll(o => o.id == id);
+            lock (offersLock)
+              offers = new List<Offer>(offers.Where(o => o.id != id));
             var resp = new BaseResponse(backPayload);
             if (callback != null)
               callback(resp.ErrorCode, resp.Message);

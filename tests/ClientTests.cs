@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using DalriVex.Center.Client;
+using DalriVex.Center.Client.Response;
 using OffersHub;
 using Xunit;
 
@@ -107,7 +108,9 @@ namespace Tests
       Client client = new Client("demo-app", "offer-user", Platform.Android, false);
       Call(client.Start);
 
-      Assert.Equal(0, Call(callback => client.Offer(101, false, callback)).Item1);
+      foreach (Offer offer in client.Offers)
+        if (offer.id == 101)
+          Assert.Equal(0, Call(callback => client.Offer(offer.id, false, callback)).Item1);
       Assert.Equal(new long[] { 102 }, client.Offers.Select(o => o.id));
       Assert.Equal(0, Call(client.Check).Item1);
       Assert.Equal(new long[] { 102 }, client.Offers.Select(o => o.id));
