@@ -96,17 +96,17 @@ namespace DalriVex.Center.Client
           readerSettings.DtdProcessing = DtdProcessing.Prohibit;
           readerSettings.XmlResolver = null;
           readerSettings.IgnoreWhitespace = true;
-          XDocument backatch_payload;
+          XDocument backPayload;
           using (XmlReader reader = XmlReader.Create(
               new StringReader(new StreamReader(stream).ReadToEnd()),
               readerSettings))
           {
-            backatch_payload = XDocument.Load(reader);
+            backPayload = XDocument.Load(reader);
           }
           stream.Dispose();
 
           if (state.callback != null)
-            state.callback(backatch_payload);
+            state.callback(backPayload);
         }
       }
       catch (Exception e)
