@@ -54,18 +54,18 @@ namespace DalriVex.Center.Client.Response
       List<Reward> rewards = new List<Reward>();
 
       // Разбор предложении.
-      foreach (XElement offer_elmt in root.Descendants("offer_list").FirstOrDefault().Elements())
+      foreach (XElement offerElement in root.Descendants("offer_list").FirstOrDefault().Elements())
       {
-        Offer offer = new Offer(offer_elmt);
+        Offer offer = new Offer(offerElement);
         offers.Add(offer);
       }
 
       // Разбор наград.
-      foreach (XElement offer_elmt in
+      foreach (XElement rewardElement in
           root.Descendants("reward_list").FirstOrDefault().Elements())
       {
-        Reward offer = new Reward(offer_elmt);
-        rewards.Add(offer);
+        Reward reward = new Reward(rewardElement);
+        rewards.Add(reward);
       }
 
       Offers = offers;
