@@ -103,10 +103,10 @@ namespace DalriVex.Center.Client.Response
       test =
           e.Descendants("test").FirstOrDefault().Value == "True";
       landscapeImage =
-          "http://offers-hub.example" +
+          Client.DOMAIN_URL +
           e.Descendants("l_img").FirstOrDefault().Value;
       portraitImage =
-          "http://offers-hub.example" +
+          Client.DOMAIN_URL +
           e.Descendants("p_img").FirstOrDefault().Value;
       landscapeCloseButtonCoords =
           e.Descendants("l_close").FirstOrDefault().Value;
