@@ -43,9 +43,8 @@ namespace DalriVex.Center.Client
         {
           payload.Save(writer);
           writer.Flush();
-          StreamReader tmpReader = new StreamReader(stream);
           stream.Seek(0, SeekOrigin.Begin);
-          body = Encoding.UTF8.GetBytes(tmpReader.ReadToEnd());
+          body = Encoding.UTF8.GetBytes(new StreamReader(stream).ReadToEnd());
         }
 
         using (Stream bodyStream = req.GetRequestStream())
