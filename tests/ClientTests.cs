@@ -107,6 +107,7 @@ namespace Tests
     {
       Client client = new Client("demo-app", "offer-user", Platform.Android, false);
       Call(client.Start);
+      Assert.Equal(new long[] { 101, 102 }, client.Offers.Select(o => o.id));
 
       foreach (Offer offer in client.Offers)
         if (offer.id == 101)
